@@ -194,7 +194,7 @@ sealed class SerialWindow : Form {
         // Clipboard.SetText can fail while another process holds the clipboard. Restarting the
         // timer extends the notice on repeated copies.
         try { Clipboard.SetText(value); hint.Text = "Copied"; copied.Stop(); copied.Start(); }
-        catch (System.Runtime.InteropServices.ExternalException) {
+        catch (ExternalException) {
             hint.Text = "The clipboard is busy. Please try again.";
         }
     }
@@ -226,9 +226,9 @@ sealed class UsbSerialReader : IDisposable {
     bool driverAttempted;
     bool driverCanRetry;
     string driverMessage;
-    readonly System.Threading.ManualResetEvent stop = new System.Threading.ManualResetEvent(false);
+    readonly ManualResetEvent stop = new ManualResetEvent(false);
     internal UsbSerialReader(Action<ReaderState> report) { this.report = report; }
-    internal void RetryDriverInstallation() { System.Threading.Interlocked.Exchange(ref retryDriver, 1); }
+    internal void RetryDriverInstallation() { Interlocked.Exchange(ref retryDriver, 1); }
     internal void Start() { worker = new Thread(Run); worker.IsBackground = true; worker.Name = "IxriRia USB serial"; worker.Start(); }
 
     void Run() {
@@ -247,14 +247,14 @@ sealed class UsbSerialReader : IDisposable {
                     // This branch installs automatically only once per reader. After that it runs
                     // again only when the hint click has set retryDriver, and the exchange
                     // consumes that request.
-                    if (!driverAttempted || System.Threading.Interlocked.Exchange(ref retryDriver, 0) != 0) {
-                        System.Threading.Interlocked.Exchange(ref retryDriver, 0);
+                    if (!driverAttempted || Interlocked.Exchange(ref retryDriver, 0) != 0) {
+                        Interlocked.Exchange(ref retryDriver, 0);
                         driverAttempted = true;
                         report(new ReaderState(null, "Installing CH340…\nApprove the Windows UAC prompt.", false));
                         DriverInstallResult result = Ch340Driver.Install();
                         // This clears any click that arrived while the installer was running, so
                         // it does not trigger a second install right away.
-                        System.Threading.Interlocked.Exchange(ref retryDriver, 0);
+                        Interlocked.Exchange(ref retryDriver, 0);
                         if (stop.WaitOne(0)) break;
                         // A retry is offered only when it can help. After RebootRequired or
                         // Unsupported, the hint stays non-clickable.
@@ -338,7 +338,7 @@ sealed class UsbSerialReader : IDisposable {
                     string pnp = Convert.ToString(device["PNPDeviceID"]);
                     // The WMI LIKE pattern allows any text between "USB" and the VID. This regex
                     // requires the exact USB\VID_1A86&PID_7523 prefix followed by '&' or '\'.
-                    if (!System.Text.RegularExpressions.Regex.IsMatch(pnp, @"^USB\\VID_1A86&PID_7523(?:&|\\)", System.Text.RegularExpressions.RegexOptions.IgnoreCase)) continue;
+                    if (!Regex.IsMatch(pnp, @"^USB\\VID_1A86&PID_7523(?:&|\\)", RegexOptions.IgnoreCase)) continue;
                     uint code = Convert.ToUInt32(device["ConfigManagerErrorCode"] ?? 0);
                     // ConfigManagerErrorCode 45 means the device is not currently connected. Such
                     // remembered devices are not counted toward presentCount.
@@ -349,7 +349,7 @@ sealed class UsbSerialReader : IDisposable {
                     if (code == 28) { needsDriver = true; continue; }
                     if (code != 0) { problem = "CH340 device error: " + code + ". Reconnect USB."; continue; }
                     string name = Convert.ToString(device["Name"]);
-                    Match match = System.Text.RegularExpressions.Regex.Match(name, @"\((COM[0-9]+)\)", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                    Match match = Regex.Match(name, @"\((COM[0-9]+)\)", RegexOptions.IgnoreCase);
                     if (!match.Success) { problem = "Windows has not assigned a CH340 COM port yet."; continue; }
                     string port = match.Groups[1].Value.ToUpperInvariant();
                     // Ports are de-duplicated, so two WMI entries for the same COM port count once
